@@ -186,7 +186,7 @@ namespace BatchPrintCN
             var engine = ConverterEngine;
             // Merged options are passed on, so the COM path also applies this file's overrides.
             var r = OfficeComPrinter.TryPrint(job, _printer, Effective, isCancel, _log, engine);
-            if (r.Ok) { _log("已通过静默转 PDF 无感打印（引擎：" + ActualEngine(job) + "；双面/黑白/纸张/缩放/份数均已生效）。"); return r.Pages; }
+            if (r.Ok) { _log("已通过静默转 PDF 无感打印（引擎：" + ActualEngine(job) + "；双面/黑白/纸张/缩放/份数均已生效）。"); return r.OutputPages; }
             throw new Exception("文档转换或打印失败，请用 Office/WPS 打开检查文件是否正常。");
         }
 

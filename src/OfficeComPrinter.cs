@@ -123,7 +123,7 @@ namespace BatchPrintCN
                     DisplayName = job.Name,
                     Diag = new PrintDiagnostics { Silent = true },
                 };
-                var inner = new BatchPrinter(printer, opt, log);
+                var inner = new BatchPrinter(printer, opt, log, null);
                 // Success means the inner run printed at least one job; its page count is the one
                 // probed above, not what was printed.
                 return (inner.Run(new List<PrintJob> { sub }).Ok >= 1, pages);

@@ -31,13 +31,13 @@ namespace BatchPrintCN
             var parsed = BatchPrinter.ParsedPages(rangeText);
             // With an unknown total nothing can be judged past the end, so every parsed page
             // counts as valid.
-            if (total <= 0) { v.Mark = parsed.Count > 0 ? RangeMark.ParsedUnknownTotal : RangeMark.UnknownAll; v.Pages = parsed; v.Valid = parsed.Count; return v; }
+            if (total <= 0) { v.Mark = parsed.Count > 0 ? RangeMark.UnknownOk : RangeMark.UnknownBad; v.Pages = parsed; v.Valid = parsed.Count; return v; }
 
             // Pages are 1-based here and only the upper bound is checked.
             foreach (var p in parsed) if (p <= total) v.Pages.Add(p);
             v.Valid = v.Pages.Count;
             v.Ignored = parsed.Count - v.Valid;
-            v.Mark = v.Valid == 0 ? RangeMark.NoneValid : v.Ignored > 0 ? RangeMark.PartialOverEnd : RangeMark.Valid;
+            v.Mark = v.Valid == 0 ? RangeMark.Invalid : v.Ignored > 0 ? RangeMark.Partial : RangeMark.Ok;
             return v;
         }
 
