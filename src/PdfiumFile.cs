@@ -22,17 +22,17 @@ namespace BatchPrintCN
         /// 以便上层弹窗让用户输入后重试，而不是静默失败。
         public static PdfiumFile Open(string path, string password)
         {
-            // A null password is passed through for unencrypted files; only error code 2 is turned
-            // into the password exception the caller can retry on.
+            // A null password is passed through for unencrypted files; only error code 4
+            // (FPDF_ERR_PASSWORD) is turned into the password exception the caller can retry on.
             var doc = PdfiumNative.LoadDocument(path, password);
             if (doc == nint.Zero)
             {
                 int err = PdfiumNative.GetLastError();
-                if (err == 2)
+                if (err == 4)
                     throw new PdfPasswordRequiredException(string.IsNullOrEmpty(password)
                         ? "PDF 已加密，需要密码：" + Path.GetFileName(path)
                         : "PDF 密码不正确或已加密（权限不足）：" + Path.GetFileName(path));
-                if (err == 3)
+                if (err == 5)
                     throw new Exception("PDF 权限不足（不允许打印/复制）：" + Path.GetFileName(path));
                 throw new Exception("无法打开 PDF（可能已损坏）：" + Path.GetFileName(path) + "（错误码 " + err + "）");
             }
