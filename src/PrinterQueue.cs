@@ -67,9 +67,9 @@ namespace BatchPrintCN
             {
                 // 先尝试取消，失败再删除。
                 uint need, count;
-                // First call with no buffer only asks for the required byte count; its false
-                // result on an empty queue is treated as nothing to do.
-                if (!EnumJobs(h, 0, MAX_JOBS, 1, IntPtr.Zero, 0, out need, out count)) return 0;
+                // First call with no buffer only asks for the required byte count; it returns false
+                // whenever jobs are queued, so only need is read, and 0 means nothing to do.
+                EnumJobs(h, 0, MAX_JOBS, 1, IntPtr.Zero, 0, out need, out count);
                 if (need == 0) return 0;
                 IntPtr buf = Marshal.AllocHGlobal((int)need);
                 try
