@@ -145,12 +145,9 @@ namespace BatchPrintCN
                         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BatchPrintCN", "printout")
                         : opt.ConvertOutputDirectory;
                     Directory.CreateDirectory(dir);
-                    string ext0 = Path.GetExtension(job.FilePath ?? "").ToLowerInvariant();
-                    bool native0 = ext0 == ".docx" || ext0 == ".xlsx" || ext0 == ".pptx";
-                    // The label uses minipdf only when that preference met a native OOXML file,
-                    // matching ResolveEngine, otherwise com.
-                    string eng = string.Equals(engine, "minipdf", StringComparison.OrdinalIgnoreCase) && native0
-                        ? "minipdf" : "com";
+                    // The label uses minipdf whenever ResolveEngine sent the file to MiniPdf, forced or
+                    // automatic, otherwise com.
+                    string eng = ResolveEngine(engine, job.FilePath).StartsWith("minipdf") ? "minipdf" : "com";
                     string baseName = Path.GetFileNameWithoutExtension(job.Name);
                     if (string.IsNullOrWhiteSpace(baseName)) baseName = "converted";
                     // UniquePath keeps earlier kept outputs from being overwritten when names
