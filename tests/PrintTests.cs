@@ -47,12 +47,13 @@ namespace BatchPrintCN.Tests
         {
             var job = Job(TestFiles.Pdf(Path.Combine(_dir, "five.pdf"), 5));
             job.Copies = 2;
-            job.Override = new PerFileOverride { PagesPerSheet = 4, Duplex = DuplexMode.LongEdge };
+            job.Override = new PerFileOverride { PagesPerSheet = 4, Duplex = DuplexMode.LongEdge, PaperSourceOverride = "NoTray" };
             var log = new List<string>();
             TestFiles.PrintBatch(log, new PrintOptions(), null, TestFiles.FilePrinter, job);
             string ps = TestFiles.Printed();
             Assert.Equal(2 * 2, TestFiles.PrintedPages(ps));   // 2 张 × 2 份
-            Assert.Contains(log, l => l.Contains("本文件自定义参数：双面-长边") && l.Contains("每页4版"));
+            Assert.Contains(log, l => l.Contains("本文件自定义参数：双面-长边") && l.Contains("每页4版 / 纸盒:NoTray"));
+            Assert.Contains("未找到纸盒「NoTray」，使用打印机默认纸盒。", log);
         }
 
         [Fact]
