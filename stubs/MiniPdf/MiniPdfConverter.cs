@@ -29,7 +29,8 @@ namespace MiniPdf
                 psi.ArgumentList.Add(inputPath);
                 using (var p = Process.Start(psi))
                 {
-                    string log = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    var errors = p.StandardError.ReadToEndAsync();   // 两路输出同时读，避免管道写满卡住
+                    string log = p.StandardOutput.ReadToEnd() + errors.Result;
                     p.WaitForExit();
                     string pdf = Path.Combine(work, Path.GetFileNameWithoutExtension(inputPath) + ".pdf");
                     if (p.ExitCode != 0 || !File.Exists(pdf))
