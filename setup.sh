@@ -27,4 +27,6 @@ lpadmin -p BatchPrintCN_File -E -v "file://$out/BatchPrintCN_File.ps" -m "$model
 # BatchPrintCN_Hold：停用的打印机，作业留在队列里（供取消作业测试）。
 lpadmin -p BatchPrintCN_Hold -E -v file:///dev/null -m "$model" -o PageSize=A4
 cupsdisable BatchPrintCN_Hold
+# 目的地带 Duplex 选项时 System.Drawing 才报 CanDuplex=true 并把双面设置交给 CUPS。
+for p in BatchPrintCN_File BatchPrintCN_Hold; do lpoptions -p "$p" -o Duplex=None >/dev/null; done
 lpstat -p

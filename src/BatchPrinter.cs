@@ -203,7 +203,6 @@ namespace BatchPrintCN
 
         private Rectangle ApplyScale(Rectangle rect)
         {
-            if (Effective.FitToPage) return rect;
             // The percentage is clamped to 1..400. For example 50% of a 800×600 rectangle gives
             // 400×300, centred at an offset of (200,150).
             double pct = Effective.ScalePercent; if (pct < 1) pct = 1; if (pct > 400) pct = 400;

@@ -54,6 +54,7 @@ namespace BatchPrintCN.Tests
             Assert.Equal(2 * 2, TestFiles.PrintedPages(ps));   // 2 张 × 2 份
             Assert.Contains(log, l => l.Contains("本文件自定义参数：双面-长边") && l.Contains("每页4版 / 纸盒:NoTray"));
             Assert.Contains("未找到纸盒「NoTray」，使用打印机默认纸盒。", log);
+            Assert.Contains("*Duplex DuplexNoTumble", ps);
         }
 
         [Fact]
@@ -117,6 +118,20 @@ namespace BatchPrintCN.Tests
             var r = TestFiles.PrintBatch(new List<string>(), new PrintOptions { Color = color }, null, TestFiles.FilePrinter, job);
             Assert.Equal(1, r.Records[0].Pages);
             Assert.Equal(1, TestFiles.PrintedPages(TestFiles.Printed()));
+        }
+
+        [Fact]
+        public void GlobalCustomScalePrintsSmallerThanFit()
+        {
+            string png = TestFiles.Png(Path.Combine(_dir, "tall.png"), 30, 40);   // 竖图：按纵向打印
+            int Width(PrintOptions opt)
+            {
+                TestFiles.PrintBatch(new List<string>(), opt, null, TestFiles.FilePrinter, Job(png));
+                var box = TestFiles.Printed().Split('\n').First(l => l.StartsWith("%%PageBoundingBox:")).Split(' ');
+                return int.Parse(box[3]) - int.Parse(box[1]);
+            }
+            int fit = Width(new PrintOptions()), half = Width(new PrintOptions { Scale = ScaleMode.Custom, ScalePercent = 50 });
+            Assert.InRange(half, fit * 0.4, fit * 0.6);
         }
     }
 }
