@@ -4,7 +4,7 @@ set -e
 export DEBIAN_FRONTEND=noninteractive
 apt-get update
 apt-get install -y --no-install-recommends \
-    procps gcc libc6-dev libcups2-dev cups cups-client libgdiplus qpdf \
+    procps gcc libc6-dev libcups2-dev cups cups-client libgdiplus qpdf ghostscript \
     libreoffice-writer-nogui libreoffice-calc-nogui libreoffice-impress-nogui fonts-noto-cjk
 
 # 打印机写入文件（file: 设备），测试可读回打印内容。

@@ -234,7 +234,7 @@ namespace BatchPrintCN
             // The result is a new bitmap, and the caller owns and disposes it.
             var bmp = new Bitmap(src.Width, src.Height, PixelFormat.Format32bppRgb);
             // The rows weight R, G and B by .299, .587 and .114 into every output channel, giving
-            // luminance grey with alpha unchanged.
+            // luminance grey; transparent areas fall on the white fill, as on paper.
             var cm = new ColorMatrix(new float[][] {
                 new float[]{ .299f,.299f,.299f,0,0 },
                 new float[]{ .587f,.587f,.587f,0,0 },
@@ -243,6 +243,7 @@ namespace BatchPrintCN
             using (var g = Graphics.FromImage(bmp))
             using (var ia = new ImageAttributes())
             {
+                g.Clear(Color.White);
                 ia.SetColorMatrix(cm, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                 g.DrawImage(src, new Rectangle(0, 0, src.Width, src.Height), 0, 0, src.Width, src.Height,
                     GraphicsUnit.Pixel, ia);

@@ -121,6 +121,15 @@ namespace BatchPrintCN.Tests
         }
 
         [Fact]
+        public void BlackWhiteImageLeavesTransparentAreasWhite()
+        {
+            var job = Job(TestFiles.Png(Path.Combine(_dir, "clear.png"), 30, 40, System.Drawing.Color.Transparent));
+            TestFiles.PrintBatch(new List<string>(), new PrintOptions { Color = ColorMode.BlackWhite }, null, TestFiles.FilePrinter, job);
+            TestFiles.Printed();
+            Assert.StartsWith("0.00000  0.00000  0.00000  0.00000", TestFiles.Run("gs", "-q", "-o", "-", "-sDEVICE=inkcov", TestFiles.PrintedPath).Trim());
+        }
+
+        [Fact]
         public void GlobalCustomScalePrintsSmallerThanFit()
         {
             string png = TestFiles.Png(Path.Combine(_dir, "tall.png"), 30, 40);   // 竖图：按纵向打印

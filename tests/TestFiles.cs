@@ -61,11 +61,11 @@ namespace BatchPrintCN.Tests
             return dst;
         }
 
-        public static string Png(string path, int w, int h)
+        public static string Png(string path, int w, int h, System.Drawing.Color? fill = null)
         {
             using (var bmp = new System.Drawing.Bitmap(w, h))
             {
-                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Red);
+                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(fill ?? System.Drawing.Color.Red);
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
             return path;
