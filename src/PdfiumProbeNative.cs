@@ -13,6 +13,8 @@ namespace BatchPrintCN
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         public static extern int FPDFPage_GetMediaBox(IntPtr page, out float left, out float bottom, out float right, out float top);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int FPDF_GetPageBoundingBox(IntPtr page, [Out] float[] leftTopRightBottom);
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr FPDFBitmap_Create(int width, int height, int alpha);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         public static extern void FPDFBitmap_FillRect(IntPtr bitmap, int left, int top, int width, int height, uint color);
@@ -46,7 +48,13 @@ namespace BatchPrintCN
             {
                 // uint.MaxValue is 0xFFFFFFFF, which is opaque white.
                 FPDFBitmap_FillRect(bmp, 0, 0, width, height, uint.MaxValue); // 白底
-                FPDF_RenderPageBitmap(bmp, page, 0, 0, width, height, 0, 1); // 1 = FPDF_ANNOT，带批注 flag
+                // The page's visible box is placed relative to the requested region, so a region
+                // that differs from it is neither stretched nor shifted.
+                var bb = new float[4];
+                if (FPDF_GetPageBoundingBox(page, bb) == 0) { bb[0] = (float)leftPt; bb[1] = (float)topPt; bb[2] = (float)rightPt; bb[3] = (float)bottomPt; }
+                double sx = width / (rightPt - leftPt), sy = height / (topPt - bottomPt);
+                FPDF_RenderPageBitmap(bmp, page, (int)Math.Round((bb[0] - leftPt) * sx), (int)Math.Round((topPt - bb[1]) * sy),
+                    (int)Math.Round((bb[2] - bb[0]) * sx), (int)Math.Round((bb[1] - bb[3]) * sy), 0, 1); // 1 = FPDF_ANNOT，带批注 flag
                 stride = FPDFBitmap_GetStride(bmp);
                 IntPtr buf = FPDFBitmap_GetBuffer(bmp);
                 // A null result means the render failed. Callers must check for it.

@@ -88,6 +88,10 @@ namespace BatchPrintCN.Tests
             Assert.Equal((298, 421, 595.0), (r.Width, r.Height, r.WidthPt));
             Assert.True(r.Stride >= r.Width * 4 && r.Pixels.Length == r.Stride * r.Height);
             Assert.Null(PdfRaster.Rasterize(pdf, 3, 36));
+            // 裁剪框只有左半页：矩形（x 100–300pt）按原位置画出，不被拉满整页。
+            File.WriteAllText(pdf, File.ReadAllText(pdf).Replace("/MediaBox [0 0 595 842]", "/MediaBox [0 0 595 842] /CropBox [0 0 300 842]"));
+            r = PdfRaster.Rasterize(pdf, 0, 36);
+            Assert.Equal((0, 255), (r.Pixels[320 * r.Stride + 75 * 4 + 1], r.Pixels[320 * r.Stride + 200 * 4 + 1]));
 
             string missing = Path.Combine(_dir, "missing.pdf");
             Assert.Null(PdfRaster.Rasterize(missing, 0, 72));
