@@ -22,8 +22,8 @@ namespace BatchPrintCN
             string ext = Path.GetExtension(path).ToLowerInvariant();
             // Read errors, files that cannot be opened and empty files all return null, so even
             // .txt needs at least one readable byte.
-            byte[] h = ReadHead(path, 8);
-            // Only the first Read call is used; if it returns fewer than 8 bytes, the rest stay 0
+            byte[] h = ReadHead(path, 12);
+            // Only the first Read call is used; if it returns fewer than 12 bytes, the rest stay 0
             // and longer signatures fail.
             if (h == null) return null;
             if (ext == ".pdf") return HasPrefix(h, 0x25, 0x50, 0x44, 0x46, 0x2D) ? DocKind.Pdf : (DocKind?)null;        // %PDF-
@@ -68,8 +68,7 @@ namespace BatchPrintCN
             if (ext == ".gif") return HasPrefix(h, 0x47, 0x49, 0x46, 0x38);
             if (ext == ".tif" || ext == ".tiff")
                 return HasPrefix(h, 0x49, 0x49, 0x2A, 0x00) || HasPrefix(h, 0x4D, 0x4D, 0x00, 0x2A);
-            // Needs a 12-byte head, but ReadHead here reads only 8, so h.Length >= 12 is false for
-            // every .webp.
+            // Needs the 12-byte head that GetKind reads.
             if (ext == ".webp") return HasPrefix(h, 0x52, 0x49, 0x46, 0x46) && h.Length >= 12 && h[8] == 0x57 && h[9] == 0x45 && h[10] == 0x42 && h[11] == 0x50;
             // .emf/.wmf 矢量图这里放过，不另验签名。
             if (ext == ".emf" || ext == ".wmf") return true;

@@ -29,6 +29,7 @@ namespace BatchPrintCN.Tests
             Assert.Equal(DocKind.Excel, FileClassifier.GetKind(Write("d.xls", 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1)));
             Assert.Equal(DocKind.Image, FileClassifier.GetKind(Write("e.tif", 0x4D, 0x4D, 0x00, 0x2A)));
             Assert.Null(FileClassifier.GetKind(Write("f.png", 0xFF, 0xD8, 0xFF, 0xE0)));
+            Assert.Equal(DocKind.Image, FileClassifier.GetKind(Write("i.webp", 0x52, 0x49, 0x46, 0x46, 4, 0, 0, 0, 0x57, 0x45, 0x42, 0x50)));
             Assert.Equal(DocKind.Text, FileClassifier.GetKind(Write("g.txt", 0x41)));
             Assert.Null(FileClassifier.GetKind(Write("empty.txt")));
             Assert.Null(FileClassifier.GetKind(Write("h.zip", 0x50, 0x4B, 0x03, 0x04)));
