@@ -256,22 +256,27 @@ namespace BatchPrintCN
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) { log("转换子进程启动失败。"); return null; }
+                    // stdout is drained while waiting, so a worker that writes more than the pipe
+                    // holds does not block.
+                    var stdout = p.StandardOutput.ReadToEndAsync();
                     // The 90-second limit is the only guard against a worker stuck on a dialog;
-                    // after Kill any partial output is left unused.
+                    // after Kill any partial output is deleted.
                     if (!p.WaitForExit(90_000))
                     {
                         try { p.Kill(); } catch { }
+                        try { File.Delete(outPdf); } catch { }
                         log("转换子进程超时（90 秒），已终止该任务。提示：加密的 Office 文档无法自动转换，请先在 Office/WPS 中解锁后另存，再打印。");
                         return null;
                     }
                     // 子进程 stdout 末尾会打印我们自定义的摘要（ENGINE=...），失败也尽量捕获引擎名。
-                    try { childEngine = OfficeExport.EngineDisplayName(WorkerEngineName(p.StandardOutput.ReadToEnd())); }
+                    try { childEngine = OfficeExport.EngineDisplayName(WorkerEngineName(stdout.Result)); }
                     catch { }
                     log("转换子进程退出码：" + p.ExitCode);
                 }
                 sw.Stop();
                 // Exit code is ignored; success means a non-empty output PDF exists.
                 bool ok = File.Exists(outPdf) && new FileInfo(outPdf).Length > 0;
+                if (!ok) try { File.Delete(outPdf); } catch { }
                 // 转换结论写进本 job 的诊断块（阶段 A 据此输出“转换完成 + 临时文件页数”日志、阶段 B 摘要同源）。
                 if (ok) { var d = DiagOf(job); d.EngineName = childEngine; d.ConvertSeconds = sw.ElapsedMilliseconds / 1000.0; }
                 return ok ? outPdf : null;
