@@ -94,7 +94,7 @@ namespace BatchPrintCN
             // read as "unknown".
             try { using (var probe = PdfiumFile.Open(pdf)) pages = probe.PageCount; } catch { }
 
-            // 阶段 A：转换完成（耗时 + 临时文件页数）与页面超幅扫描写入日志。
+            // 转换完成（耗时 + 临时文件页数）与页面超幅扫描写入日志。
             try
             {
                 var d = DiagOf(job);
@@ -103,8 +103,8 @@ namespace BatchPrintCN
                 string nm = job.DisplayName ?? job.Name;
                 log(JobLog.ConversionDone(nm, d.EngineName, d.ConvertSeconds, d.Overflow));
                 foreach (var w in JobLog.OverflowWarnings(d.Overflow)) log(w);
-                string worst = JobLog.ScanFailedNote(nm, d.Overflow);
-                if (worst != null) log(worst);
+                string failedNote = JobLog.ScanFailedNote(nm, d.Overflow);
+                if (failedNote != null) log(failedNote);
             }
             catch { }
 
@@ -181,7 +181,7 @@ namespace BatchPrintCN
         public static string ConvertToPdfForPreview(PrintJob job, string engine, BatchPrinter.LogHandler log)
             => ExportToPdf(job, engine, log);
 
-        /// 父进程里取出 job 的诊断对象（懒创建），把转换结论写回此处，供阶段 A 日志 / 阶段 B 摘要组装。
+        /// 父进程里取出 job 的诊断对象（懒创建），把转换结论写回此处，供转换完成日志与任务摘要组装。
         internal static PrintDiagnostics DiagOf(PrintJob job)
         {
             if (job.Diag == null) job.Diag = new PrintDiagnostics();
@@ -234,9 +234,7 @@ namespace BatchPrintCN
 
             // 实际传给子进程的值：minipdf 强制成 minipdf；其余一律交 com。
             string engineArg = forceMiniPdf ? "minipdf" : "com";
-            {
-                log("引擎：" + engForLog + "；启动转换子进程静默转 PDF…");
-            }
+            log("引擎：" + engForLog + "；启动转换子进程静默转 PDF…");
             try
             {
                 var psi = new ProcessStartInfo(worker)
@@ -277,7 +275,7 @@ namespace BatchPrintCN
                 // Exit code is ignored; success means a non-empty output PDF exists.
                 bool ok = File.Exists(outPdf) && new FileInfo(outPdf).Length > 0;
                 if (!ok) try { File.Delete(outPdf); } catch { }
-                // 转换结论写进本 job 的诊断块（阶段 A 据此输出“转换完成 + 临时文件页数”日志、阶段 B 摘要同源）。
+                // 转换结论写进本 job 的诊断块（据此输出“转换完成 + 临时文件页数”日志，任务摘要同源）。
                 if (ok) { var d = DiagOf(job); d.EngineName = childEngine; d.ConvertSeconds = sw.ElapsedMilliseconds / 1000.0; }
                 return ok ? outPdf : null;
             }
