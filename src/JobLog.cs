@@ -73,7 +73,7 @@ public static class JobLog
             // The gap is the smallest of the four edges, clamped at 0, e.g. gaps of 3.2/7/9/12
             // report "3.2mm".
             sb.Append("（墨迹距页边 ").Append(N(Math.Max(0, GapOf(p)))).Append("mm，落在约 ")
-              .Append(N(5)).Append("mm 宽的不可打印带内），这一带多数打印机打不出来");
+              .Append(N(OverflowScan.UnprintableBandMm)).Append("mm 宽的不可打印带内），这一带多数打印机打不出来");
         }
         return sb.ToString();
     }

@@ -126,8 +126,8 @@ namespace BatchPrintCN
         // 墨迹离页边不足 5 mm 的量（不足 OverflowScan.ToleranceMm 的归 0）。
         private static double Into(double gapMm)
         {
-            // Hard-coded 5.0 matches UnprintableBandMm. Example: a 3.2 mm gap gives 1.8 mm.
-            double inv = 5.0 - gapMm;
+            // Example: a 3.2 mm gap gives 1.8 mm.
+            double inv = OverflowScan.UnprintableBandMm - gapMm;
             if (inv <= 0) return 0;
             return inv < OverflowScan.ToleranceMm ? 0 : Math.Round(inv, 1);
         }

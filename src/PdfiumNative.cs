@@ -14,7 +14,7 @@ namespace BatchPrintCN
         /// <summary>
         /// Flag 1 renders annotations along with the page content.
         /// </summary>
-        private const int FPDF_ANNOT = 1;                // 注释（批注）照常渲染
+        internal const int FPDF_ANNOT = 1;               // 注释（批注）照常渲染
 
         // 首次调用前初始化一次。
         private static bool _init;

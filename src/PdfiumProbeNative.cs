@@ -54,7 +54,7 @@ namespace BatchPrintCN
                 if (FPDF_GetPageBoundingBox(page, bb) == 0) { bb[0] = (float)leftPt; bb[1] = (float)topPt; bb[2] = (float)rightPt; bb[3] = (float)bottomPt; }
                 double sx = width / (rightPt - leftPt), sy = height / (topPt - bottomPt);
                 FPDF_RenderPageBitmap(bmp, page, (int)Math.Round((bb[0] - leftPt) * sx), (int)Math.Round((topPt - bb[1]) * sy),
-                    (int)Math.Round((bb[2] - bb[0]) * sx), (int)Math.Round((bb[1] - bb[3]) * sy), 0, 1); // 1 = FPDF_ANNOT，带批注 flag
+                    (int)Math.Round((bb[2] - bb[0]) * sx), (int)Math.Round((bb[1] - bb[3]) * sy), 0, PdfiumNative.FPDF_ANNOT); // 带批注
                 stride = FPDFBitmap_GetStride(bmp);
                 IntPtr buf = FPDFBitmap_GetBuffer(bmp);
                 // A null result means the render failed. Callers must check for it.
