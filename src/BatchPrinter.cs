@@ -182,10 +182,8 @@ namespace BatchPrintCN
         {
             if (!OfficeComPrinter.CanHandle(job))
                 throw new Exception("该格式不是 Office/WPS 支持打印的类型（支持 doc/docx/odt/rtf、xls/xlsx/ods/csv、ppt/pptx/odp、txt）。");
-            Func<bool> isCancel = () => CancelRequested;
-            var engine = ConverterEngine;
             // Merged options are passed on, so the COM path also applies this file's overrides.
-            var r = OfficeComPrinter.TryPrint(job, _printer, Effective, isCancel, _log, engine);
+            var r = OfficeComPrinter.TryPrint(job, _printer, Effective, () => CancelRequested, _log, ConverterEngine);
             if (r.Ok) { _log("已通过静默转 PDF 无感打印（引擎：" + ActualEngine(job) + "；双面/黑白/纸张/缩放/份数均已生效）。"); return r.OutputPages; }
             throw new Exception("文档转换或打印失败，请用 Office/WPS 打开检查文件是否正常。");
         }
@@ -400,8 +398,7 @@ namespace BatchPrintCN
                     {
                         bool sheetLandscape;
                         int cols, rows;
-                        int n = perSheet;
-                        ComputeGrid(n, out cols, out rows, out sheetLandscape);
+                        ComputeGrid(perSheet, out cols, out rows, out sheetLandscape);
                         if (booklet) sheetLandscape = true;
                         // An explicit orientation overrides both the grid default and booklet
                         // mode.
@@ -410,7 +407,7 @@ namespace BatchPrintCN
 
                         // This is ceiling division. For example 10 pages at 4 per sheet gives 3
                         // sheets.
-                        int sheetCount = (indexes.Length + n - 1) / n;
+                        int sheetCount = (indexes.Length + perSheet - 1) / perSheet;
                         int sheet = 0;
                         doc.QueryPageSettings += delegate(object s, QueryPageSettingsEventArgs e)
                         {
@@ -420,12 +417,12 @@ namespace BatchPrintCN
                         {
                             if (sheet >= sheetCount) { e.HasMorePages = false; return; }
                             e.PageSettings.Landscape = sheetLandscape;
-                            int first = sheet * n;
+                            int first = sheet * perSheet;
                             // Cells are an integer division of the margin bounds, so any leftover
                             // pixels at the right or bottom edge stay empty.
                             int cellW = Math.Max(1, e.MarginBounds.Width / cols);
                             int cellH = Math.Max(1, e.MarginBounds.Height / rows);
-                            for (int i = 0; i < n; i++)
+                            for (int i = 0; i < perSheet; i++)
                             {
                                 int idx = first + i;
                                 if (idx >= indexes.Length) break;

@@ -87,9 +87,9 @@ namespace BatchPrintCN
             {
                 // Square root so both sides shrink equally and the area lands at or just under the
                 // cap: 4000×6000 (24M) scales by about 0.707 to 2828×4242.
-                double shr2 = Math.Sqrt((double)AreaCap / area);
-                pw = Math.Max(1, (int)(pw * shr2));
-                ph = Math.Max(1, (int)(ph * shr2));
+                double areaShrink = Math.Sqrt((double)AreaCap / area);
+                pw = Math.Max(1, (int)(pw * areaShrink));
+                ph = Math.Max(1, (int)(ph * areaShrink));
             }
 
             return PdfiumNative.Render(_doc, index, pw, ph);

@@ -61,9 +61,9 @@ namespace BatchPrintCN
                 if (buf == IntPtr.Zero || stride <= 0) return null;
                 // The buffer is sized from stride, so each row may carry padding beyond width
                 // pixels.
-                byte[] px2 = new byte[stride * height];
-                Marshal.Copy(buf, px2, 0, px2.Length);
-                return px2;
+                byte[] pixels = new byte[stride * height];
+                Marshal.Copy(buf, pixels, 0, pixels.Length);
+                return pixels;
             }
             finally { FPDFBitmap_Destroy(bmp); }
         }

@@ -89,7 +89,7 @@ namespace BatchPrintCN {
                 // grid sum stands.
                 if (string.Equals(AttrString(t.Value, "w:tblW", "w:type"), "dxa", StringComparison.OrdinalIgnoreCase)
                     && tblW.HasValue && tblW.Value * TwipToMm > w) {
-                    w = (double)tblW.Value * TwipToMm;
+                    w = tblW.Value * TwipToMm;
                 }
                 tables.Add(new KeyValuePair<int, double>(t.Index, Math.Round(w, 1)));
             }
@@ -164,7 +164,7 @@ namespace BatchPrintCN {
             if (ml.HasValue) s.Ml = ml.Value * TwipToMm;
             if (mr.HasValue) s.Mr = mr.Value * TwipToMm;
             // This is the text width, page width minus left and right margins; for example, 11906
-            // - 1800 - 1800 twips gives about 153.0 mm.
+            // - 1800 - 1800 twips gives about 146.5 mm.
             if (pw.HasValue && ml.HasValue && mr.HasValue) s.TextW = (pw.Value - ml.Value - mr.Value) * TwipToMm;
             return s;
         }
